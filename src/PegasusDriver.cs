@@ -447,6 +447,7 @@ namespace Welmelio.Pegasus
                 {
                     table.entries[i] = value.entries[i];
                 }
+                table.count = value.count;
 
                 // Count is passed through unchanged from the caller and may be up to the array
                 // length, which can exceed the table size.

@@ -15,4 +15,34 @@ namespace Welmelio.Pegasus
         /// </summary>
         protected PegasusException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
+
+    [Serializable]
+    public class GeneralFailureException : PegasusException
+    {
+        public GeneralFailureException() { }
+    }
+
+    [Serializable]
+    public class NotInitialisedException : PegasusException
+    {
+        public NotInitialisedException() { }
+    }
+
+    [Serializable]
+    public class NotConnectedException : PegasusException
+    {
+        public NotConnectedException() { }
+    }
+
+    [Serializable]
+    public class InternalException : PegasusException
+    {
+        public InternalException() { }
+    }
+
+    [Serializable]
+    public class VersionMismatchException : PegasusException
+    {
+        public VersionMismatchException(string message) : base(message) { }
+    }
 }
