@@ -6,8 +6,6 @@ using Welmelio.Pegasus.Keypad;
 // Usage: Example <key map file>
 // Saves the active key map to the file, then loads it back as the Application map.
 string keyMapFile = Path.GetFullPath(args[0]);
-// The driver's version is read from PegasusIntf.dll in the current directory.
-Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 
 using (PegasusInterface pegasus = PegasusInterface.Instance)
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 
 
@@ -268,9 +269,9 @@ namespace Welmelio.Pegasus
         {
             get
             {
-                string dllname = DriverInterfaceDll;
-                // Resolved by file name against the current directory, not the load path, so the
-                // file found may differ from the one loaded.
+                // Looked up beside this library, where the driver is loaded from, whatever the
+                // current directory.
+                string dllname = Path.Combine(Path.GetDirectoryName(typeof(PegasusInterface).Assembly.Location), DriverInterfaceDll);
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(dllname);
                 // Only major and minor are compared, so any build or revision of a supported DLL
                 // passes.
@@ -571,9 +572,19 @@ namespace Welmelio.Pegasus
             NativeMethods.CallResults nResult = NativeMethods.DriverLoad();
             CheckResult(nResult);
 
-            UsbConnect();
+            try
+            {
+                UsbConnect();
 
-            CheckVersions();
+                CheckVersions();
+            }
+            catch
+            {
+                // Release the driver before the failure leaves, as Dispose does.
+                NativeMethods.DriverUsbDisconnect();
+                NativeMethods.DriverUnload();
+                throw;
+            }
         }
 
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace Welmelio.Pegasus.Tests
@@ -18,7 +19,10 @@ namespace Welmelio.Pegasus.Tests
         [Fact]
         public void ConnectsAndReconnects()
         {
-            Assert.Equal(new Version(0, 13), pegasus.DllVersion);
+            string directory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try { Assert.Equal(new Version(0, 13), pegasus.DllVersion); }
+            finally { Environment.CurrentDirectory = directory; }
             Assert.Equal(HostPowerUpMode.Single, pegasus.PowerUpMode);
             pegasus.UsbDisconnect();
             Assert.Throws<NotConnectedException>(() => pegasus.GroupId);
